@@ -127,7 +127,6 @@ public sealed class Shader : Object {
     public static Shader? Find(string name) => new() { name = name };
 }
 public sealed class Material(Shader shader) : Object {
-    public Shader shader { get; } = shader;
     public Color color;
     public Texture2D? mainTexture;
     public void SetFloat(string name, float value) { }
