@@ -34,6 +34,7 @@ public sealed class LoadedWardrobe {
         worn = meta.cosmeticAssets.ToDictionary(asset => asset.name, asset => cosmetics.InstantiateCosmetic(asset)!);
     }
     public CosmeticAsset Asset(string id) => meta.cosmeticAssets.Single(asset => asset.name.EndsWith("_" + id));
+    public GameObject Worn(string id) => worn[Asset(id).name];
     public Transform Slot(SemiFunc.CosmeticType slot) => cosmetics.cosmeticParents.Find(entry => entry.cosmeticType == slot)!.parent!;
     public static Transform Part(GameObject root, string name) => root.GetComponentsInChildren<Transform>(true).First(part => part.name == name);
 }
@@ -58,11 +59,11 @@ public sealed class WardrobeTests(LoadedWardrobe wardrobe) : IClassFixture<Loade
     [Fact]
     public void DressesThePlayerUntilThePluginIsUnloaded() {
         var pelvis = wardrobe.Slot(SemiFunc.CosmeticType.PELVIS);
-        var makeup = wardrobe.worn[wardrobe.Asset("fool-makeup").name];
+        var makeup = wardrobe.Worn("fool-makeup");
         Assert.Same(wardrobe.Slot(SemiFunc.CosmeticType.HEAD), makeup.transform.parent);
-        var coat = wardrobe.worn[wardrobe.Asset("fool-coat").name].GetComponentInChildren<SkinnedMeshRenderer>(true)!;
+        var coat = wardrobe.Worn("fool-coat").GetComponentInChildren<SkinnedMeshRenderer>(true)!;
         Assert.Equal([coat.transform, pelvis], coat.bones);
-        var lining = wardrobe.worn[wardrobe.Asset("sickle").name].GetComponentInChildren<SkinnedMeshRenderer>(true)!;
+        var lining = wardrobe.Worn("sickle").GetComponentInChildren<SkinnedMeshRenderer>(true)!;
         Assert.Equal([pelvis], lining.bones);
         Assert.Same(pelvis, lining.rootBone);
         Assert.Equal(wardrobe.Slot(SemiFunc.CosmeticType.HEAD_MOUTH).position, LoadedWardrobe.Part(makeup, "Lower face paint").position);
@@ -71,7 +72,7 @@ public sealed class WardrobeTests(LoadedWardrobe wardrobe) : IClassFixture<Loade
     }
     [Fact]
     public void ShowsTheCrouchingMeshesWhileSquattingOrStruggling() {
-        var braid = wardrobe.worn[wardrobe.Asset("braid").name];
+        var braid = wardrobe.Worn("braid");
         foreach (var pose in new[] { PlayerAvatarVisuals.Pose.SQUATTING, PlayerAvatarVisuals.Pose.STANDING, PlayerAvatarVisuals.Pose.STRUGGLING }) {
             wardrobe.avatar.currentPose = pose;
             MonoBehaviour.RunFrame();
@@ -85,7 +86,7 @@ public sealed class WardrobeTests(LoadedWardrobe wardrobe) : IClassFixture<Loade
         jaw.localPosition += new Vector3(0f, -0.05f, 0.02f);
         jaw.rotation = new Quaternion(0.2f, 0f, 0f, 0.98f);
         MonoBehaviour.RunFrame();
-        var paint = LoadedWardrobe.Part(wardrobe.worn[wardrobe.Asset("fool-makeup").name], "Lower face paint");
+        var paint = LoadedWardrobe.Part(wardrobe.Worn("fool-makeup"), "Lower face paint");
         Assert.Equal((jaw.position, jaw.rotation), (paint.position, paint.rotation));
     }
     [Fact]
