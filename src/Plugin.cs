@@ -110,7 +110,7 @@ public sealed class PeasantWardrobe : BaseUnityPlugin {
     /// Nothing to unlock when no cosmetic was registered.
     /// </summary>
     IEnumerator Start() {
-        while (outfit.Count == 0) yield break;
+        if (outfit.Count == 0) yield break;
         MetaManager? meta;
         while ((meta = MetaManager.instance) == null || !outfit.TrueForAll(meta.cosmeticAssets.Contains)) yield return null;
         // Unlocks are a private list of indices into cosmeticAssets; if that field can't be read,
