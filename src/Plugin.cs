@@ -101,9 +101,8 @@ public sealed class PeasantWardrobe : BaseUnityPlugin {
             // to that slot on spawn.
             Register(text.ToTitleCase(parts[0]), source, label, Enum.Parse<SemiFunc.CosmeticType>(parts[2]), parts[3].Length == 0 ? null : Enum.Parse<SemiFunc.CosmeticType>(parts[3]));
         }
-        // Each id holds two poses, so PieceCount is ids. Six ids in the bundle have no catalogue
-        // line of their own.
-        if (models.PieceCount != outfit.Count + 6) throw new InvalidDataException("Catalog and fitted attachment count differ.");
+        // Six ids in the bundle have no catalogue line of their own.
+        if (models.IdCount != outfit.Count + 6) throw new InvalidDataException("Catalog and fitted attachment count differ.");
         Logger.LogInfo($"Registered {outfit.Count} cosmetics across five costumes.");
     }
     /// <summary>
@@ -177,7 +176,7 @@ sealed class WardrobeModels {
     /// <summary>
     /// Every id is stored once flat and once not.
     /// </summary>
-    internal int PieceCount => pieces.Count / 2;
+    internal int IdCount => pieces.Count / 2;
     internal WardrobeModels(Shader shader) {
         this.shader = shader;
         using var gz = new GZipStream(Resource("ensembles.bin.gz"), CompressionMode.Decompress);
